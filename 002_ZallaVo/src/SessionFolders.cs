@@ -9,8 +9,6 @@ using EwsEAWD = Microsoft.Exchange.WebServices.Data;
 
 namespace ZallaVo
 {
-    public delegate void OnPersonalFolderChangeHandler(string folderId, EwsEAWD.ChangeType eChangeType);
-
     /// <summary>
     /// Holds the personal folder tree built from incremental hierarchy sync, indexed by folder id
     /// in a map. The cache belongs to the credentials whose hash was taken at the last reset.
