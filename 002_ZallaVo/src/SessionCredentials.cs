@@ -187,7 +187,8 @@ namespace ZallaVo
                     return false;
                 }
                 
-                aSessionVals = sDataDecrypt.Split(new string[] { ";;" }, StringSplitOptions.None);
+                // A separator is a ";;" whose first ';' is not escaped (preceded by an even number of '\\').
+                aSessionVals = System.Text.RegularExpressions.Regex.Split(sDataDecrypt, @"(?<=(?:^|[^\\])(?:\\\\)*);;");
                 for (int i = 0; i < aSessionVals.Length; i++)
                 {
                     aSessionVals[i] = aSessionVals[i].Replace("\\;", ";").Replace("\\\\", "\\");
