@@ -497,7 +497,11 @@ namespace ZallaVo
 					ImportContacts(p);
 				}
 
-				p.hrResult = HResult.OK;
+				// A cancelled import keeps its Cancel.
+				if (p.hrResult != HResult.Cancel)
+				{
+					p.hrResult = HResult.OK;
+				}
 			}
 			catch (System.Threading.ThreadAbortException)
 			{
