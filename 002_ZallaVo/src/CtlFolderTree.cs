@@ -394,8 +394,9 @@ namespace ZallaVo
 					{
 						// Scans from the end and inserts after the nearest node whose text sorts
 						// before the new one. Example: with "A","C" present, "B" stops at "A"
-						// (index 0) and goes in at index 1. If no node sorts before it, nIndex
-						// stays at Count and the node is appended.
+						// (index 0) and goes in at index 1. If no node sorts before it, it goes
+						// first.
+						nIndex = 0;
 						for (int nodeIndex = nodes.Count-1; nodeIndex >= 0; nodeIndex--)
 						{
 							String nodeText = nodes[nodeIndex].Text ?? String.Empty;

@@ -75,6 +75,7 @@ namespace ZallaVo
 
             if (bSortedAdd)
             {
+                iAddIndex = 0;
                 string sDisplayName = oFolder.DisplayName ?? string.Empty;
 
                 for (int iIndex = m_colChildFolders.Count - 1; iIndex >= 0; iIndex--)
