@@ -89,7 +89,7 @@ public class ExchangeService
 	public ServiceResponseCollection<ServiceResponse> DeleteItems(IEnumerable<ItemId> itemIds, DeleteMode deleteMode,
 		SendCancellationsMode? sendCancellationsMode, AffectedTaskOccurrence? affectedTaskOccurrences)
 	{
-		XElement answer = Call("DeleteItems", new XAttribute("Mode", deleteMode), itemIds.Select(id => new XElement("Item", new XAttribute("Id", id.UniqueId))));
+		XElement answer = Call("DeleteItems", itemIds.Select(id => new XElement("Item", new XAttribute("Id", id.UniqueId))));
 		return Responses(answer, (r, i) => new ServiceResponse(r));
 	}
 

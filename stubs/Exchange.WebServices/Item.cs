@@ -71,7 +71,7 @@ public enum AffectedTaskOccurrence
 
 public enum DeleteMode
 {
-	HardDelete, MoveToDeletedItems
+	MoveToDeletedItems
 }
 
 // An item keeps its ordinary properties by name: as sent by the server (XElement) until first read, then typed.

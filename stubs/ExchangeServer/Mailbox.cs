@@ -136,8 +136,7 @@ internal sealed class Mailbox
 				FolderRecord target = TryFolder(request.Element("Folder"));
 				return Each(request, "Item", x => CreateItem(target, x));
 			case "DeleteItems":
-				bool hard = (string)request.Attribute("Mode") == "HardDelete";
-				return Each(request, "Item", x => DeleteItem(Item((string)x.Attribute("Id")), hard));
+				return Each(request, "Item", x => DeleteItem(Item((string)x.Attribute("Id"))));
 			case "SyncFolderHierarchy":
 				return SyncFolderHierarchy(Folder(request.Element("Folder")), (string)request.Element("State"), props);
 			default:
@@ -356,18 +355,11 @@ internal sealed class Mailbox
 		return ItemXml(item, new XElement("Props", new XElement("P", new XAttribute("n", "Attachments"))));
 	}
 
-	private XElement DeleteItem(XElement item, bool hard)
+	// MoveToDeletedItems, the one delete mode the client uses.
+	private XElement DeleteItem(XElement item)
 	{
-		FolderRecord deletedItems = folders.FirstOrDefault(f => !f.Deleted && f.WellKnown == "DeletedItems");
-		if (hard || deletedItems == null)
-		{
-			items.Remove(item);
-		}
-		else
-		{
-			item.SetAttributeValue("Folder", deletedItems.Id);
-			item.SetAttributeValue("Modified", Now());
-		}
+		item.SetAttributeValue("Folder", folders.First(f => !f.Deleted && f.WellKnown == "DeletedItems").Id);
+		item.SetAttributeValue("Modified", Now());
 		return null;
 	}
 

@@ -157,13 +157,11 @@ public sealed class Server : IDisposable
 		}
 	}
 
-	// POST <Autodiscover><Request><EMailAddress>..</EMailAddress></Request></Autodiscover>, or GET with ?Email=..
-	// (default: the mailbox's address). Answers <Autodiscover><EwsUrl>http://HOST/EWS/Exchange.asmx</EwsUrl></Autodiscover>
+	// POST <Autodiscover><Request><EMailAddress>..</EMailAddress></Request></Autodiscover>. Answers <Autodiscover><EwsUrl>http://HOST/EWS/Exchange.asmx</EwsUrl></Autodiscover>
 	// or <Autodiscover><Error>..</Error></Autodiscover>.
 	private XElement Autodiscover(string body, HttpListenerRequest request)
 	{
-		string address = body.Trim().Length > 0 ? (string)XElement.Parse(body).Element("Request")?.Element("EMailAddress") : request.QueryString["Email"];
-		address = address ?? mailbox.Address;
+		string address = (string)XElement.Parse(body).Element("Request")?.Element("EMailAddress") ?? "";
 		return new XElement("Autodiscover", mailbox.IsAddress(address)
 			? new XElement("EwsUrl", "http://" + request.Url.Authority + "/EWS/Exchange.asmx")
 			: new XElement("Error", "The e-mail address '" + address + "' cannot be found."));
