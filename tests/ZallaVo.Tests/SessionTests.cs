@@ -143,7 +143,7 @@ public class LoginTests : MailboxTest
     {
         Session session = failure == "wrong password"
             ? Connect(password: "wrong")
-            : Connect(url: "http://127.0.0.1:" + FreePort() + "/EWS/Exchange.asmx");
+            : Connect(url: StoppedServerUrl());
 
         Session.LoginResult result = session.Login();
 
@@ -186,13 +186,11 @@ public class LoginTests : MailboxTest
         }
     }
 
-    internal static int FreePort()
+    // The URL of a server that has stopped: nothing listens on its port.
+    private static string StoppedServerUrl()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+        using (var server = new ExchangeServer.Server())
+            return server.Url.ToString();
     }
 }
 
