@@ -587,7 +587,7 @@ namespace ZallaVo
 					for (int iLoadCounter = 0; iLoadCounter < cLoadItemResultCount && !bStopped; iLoadCounter++)
 					{
 						byte[] arExportedCard     = (!bExport4DR)
-							? ExportContact(colLoadContactPartition[iLoadCounter], oCardContact, 3.0, 65001, "utf-8")
+							? ExportContact(colLoadContactPartition[iLoadCounter], oCardContact, p.fCardVersion, p.nEncodingCP, p.sEncodingIsoName)
 							: ExportContact4DR(colLoadContactPartition[iLoadCounter], oCardContact);
 
 						bool bSuccess = (arExportedCard != null);

@@ -274,66 +274,75 @@ namespace CardConverter4Team
 
 		// --- writing ---
 
-		/// <summary>Writes one vCard 3.0 in UTF-8 (the only form the callers ask for; the arguments are not otherwise used).</summary>
+		/// <summary>Writes one vCard in the given version (2.1 or 3.0) and code page. 2.1 uses bare type parameters
+		/// and names the iso name as CHARSET of a value that is not plain ASCII.</summary>
 		public object GenerateCard(double version, int codePage, object isoName)
 		{
+			bool v21 = version < 3.0;
 			var sb = new StringBuilder();
-			VCard.Append(sb, "BEGIN", "VCARD");
-			VCard.Append(sb, "VERSION", "3.0");
-			VCard.Append(sb, "PRODID", "-//" + VCard.Escape(m_product) + "//NONSGML vCard//EN");
-			VCard.Append(sb, "N", string.Join(";", m_n.Select(VCard.Escape)));
-			VCard.Append(sb, "FN", VCard.Escape(m_fn));
+			string Types(string types) => v21 ? ";" + types.Replace(',', ';') : ";TYPE=" + types;
+			void Line(string head, string value)
+			{
+				if (v21 && isoName is string charset && charset.Length > 0 && value.Any(c => c > 0x7F))
+					head += ";CHARSET=" + charset;
+				VCard.Append(sb, head, value);
+			}
+			Line("BEGIN", "VCARD");
+			Line("VERSION", version.ToString("0.0", CultureInfo.InvariantCulture));
+			Line("PRODID", "-//" + VCard.Escape(m_product) + "//NONSGML vCard//EN");
+			Line("N", string.Join(";", m_n.Select(VCard.Escape)));
+			Line("FN", VCard.Escape(m_fn));
 			if (!string.IsNullOrEmpty(m_company) || !string.IsNullOrEmpty(m_department))
-				VCard.Append(sb, "ORG", VCard.Escape(m_company) + ";" + VCard.Escape(m_department));
+				Line("ORG", VCard.Escape(m_company) + ";" + VCard.Escape(m_department));
 			foreach (string key in TextProps)
 				if (m_text.TryGetValue(key, out string v))
-					VCard.Append(sb, key, VCard.Escape(v));
+					Line(key, VCard.Escape(v));
 			if (m_birthday.HasValue)
-				VCard.Append(sb, "BDAY", m_birthday.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+				Line("BDAY", m_birthday.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 			if (m_anniversary.HasValue)
-				VCard.Append(sb, "X-MS-ANNIVERSARY", m_anniversary.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+				Line("X-MS-ANNIVERSARY", m_anniversary.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 
 			foreach (var type in new[] { EContactAddress.Business, EContactAddress.Home, EContactAddress.Other })
 			{
 				var a = Address(type);
 				if (a == null)
 					continue;
-				string head = "ADR;TYPE=" + (type == EContactAddress.Business ? "WORK" : type == EContactAddress.Home ? "HOME" : "OTHER")
-					+ (SelectedMailingAddress == (int)type ? ",PREF" : "");
-				VCard.Append(sb, head, string.Join(";", new[] { a.PostOfficeBox, a.OfficeLocation, a.Street, a.City, a.State, a.PostalCode, a.Country }.Select(VCard.Escape)));
+				string head = "ADR" + Types((type == EContactAddress.Business ? "WORK" : type == EContactAddress.Home ? "HOME" : "OTHER")
+					+ (SelectedMailingAddress == (int)type ? ",PREF" : ""));
+				Line(head, string.Join(";", new[] { a.PostOfficeBox, a.OfficeLocation, a.Street, a.City, a.State, a.PostalCode, a.Country }.Select(VCard.Escape)));
 			}
 			foreach (var t in m_tel)
-				VCard.Append(sb, "TEL;TYPE=" + TelTypes[(int)t.Key], VCard.Escape(t.Value));
+				Line("TEL" + Types(TelTypes[(int)t.Key]), VCard.Escape(t.Value));
 			foreach (string e in m_email)
-				VCard.Append(sb, "EMAIL;TYPE=INTERNET", VCard.Escape(e));
+				Line("EMAIL" + Types("INTERNET"), VCard.Escape(e));
 			foreach (string im in m_im)
-				VCard.Append(sb, "X-MS-IMADDRESS", VCard.Escape(im));
+				Line("X-MS-IMADDRESS", VCard.Escape(im));
 			foreach (string child in m_children)
-				VCard.Append(sb, "X-MS-CHILD", VCard.Escape(child));
+				Line("X-MS-CHILD", VCard.Escape(child));
 			if (!string.IsNullOrEmpty(m_urlWork))
-				VCard.Append(sb, "URL;TYPE=WORK", m_urlWork);
+				Line("URL" + Types("WORK"), m_urlWork);
 			if (!string.IsNullOrEmpty(m_urlHome))
-				VCard.Append(sb, "URL;TYPE=HOME", m_urlHome);
+				Line("URL" + Types("HOME"), m_urlHome);
 			if (!string.IsNullOrEmpty(m_categories))
 			{
 				var items = m_categories.Split(new[] { ListSep }, StringSplitOptions.RemoveEmptyEntries);
 				if (items.Length > 0)
-					VCard.Append(sb, "CATEGORIES", string.Join(",", items.Select(VCard.Escape)));
+					Line("CATEGORIES", string.Join(",", items.Select(VCard.Escape)));
 			}
 			if (m_class.HasValue && m_class.Value >= 0 && m_class.Value < ClassValues.Length)
-				VCard.Append(sb, "CLASS", ClassValues[m_class.Value]);
+				Line("CLASS", ClassValues[m_class.Value]);
 			if (Gender != EContactGender.Unspecified)
-				VCard.Append(sb, "X-MS-GENDER", Gender == EContactGender.Female ? "Female" : "Male");
+				Line("X-MS-GENDER", Gender == EContactGender.Female ? "Female" : "Male");
 			if (m_photo != null)
 			{
 				string ext = PhotoSignature(m_photo);
 				string type = ext == "jpg" ? ";TYPE=JPEG" : ext != null ? ";TYPE=" + ext.ToUpperInvariant() : "";
-				VCard.Append(sb, "PHOTO;ENCODING=b" + type, Convert.ToBase64String(m_photo));
+				Line("PHOTO;ENCODING=" + (v21 ? "BASE64" : "b") + type, Convert.ToBase64String(m_photo));
 			}
 			if (LastModificationTime != default(DateTime))
-				VCard.Append(sb, "REV", LastModificationTime.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
-			VCard.Append(sb, "END", "VCARD");
-			return Encoding.UTF8.GetBytes(sb.ToString());
+				Line("REV", LastModificationTime.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
+			Line("END", "VCARD");
+			return Encoding.GetEncoding(codePage).GetBytes(sb.ToString());
 		}
 
 		// --- reading ---

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -231,6 +232,30 @@ public class ExportTests : MailboxTest
         Assert.Equal(3, exported);
         Assert.Equal(3, Cards.Split(data).Count);
         Assert.Equal(new[] { 3, 3, 3, 0, 0 }, progress.Last);
+    }
+
+    [Fact]
+    public void ExportFolder_Version21InACodePage_WritesThatForm_AndImportsBack()
+    {
+        Session session = LoggedSession();
+        string team = Dialogs.PickId(session, "Team");
+        Assert.Equal(HResult.OK, session.ImportFolder(session.ContactsFolderID,
+            Cards.Bytes(new[] { Cards.Card("Jürgen", "Müller", "+49 89 5550123") }), 0, out _, out _, out _, out _));
+
+        HResult hr = session.ExportFolder(session.ContactsFolderID, out byte[] data, out int exported, out _, out int errors,
+            fCardVersion: 2.1, nEncodingCP: 1252, sEncodingIsoName: "windows-1252");
+
+        Assert.Equal(HResult.OK, hr);
+        Assert.Equal(new[] { 4, 0 }, new[] { exported, errors });
+        string text = Encoding.GetEncoding(1252).GetString(data);  // a UTF-8 ü would read as two characters here
+        foreach (string line in new[] { "VERSION:2.1", "FN;CHARSET=windows-1252:Jürgen Müller", "TEL;WORK;VOICE:+49 89 5550123" })
+            Assert.Contains("\r\n" + line + "\r\n", text);
+
+        Assert.Equal(HResult.OK, session.ImportFolder(team, data, 0, out int imported, out _, out _, out _));
+        Assert.Equal(4, imported);
+        string card = Cards.Of(Export(session, team), "Jürgen Müller");
+        Assert.Contains("\r\nN:Müller;Jürgen;;;\r\nFN:Jürgen Müller\r\n", card);
+        Assert.Contains("\r\nTEL;TYPE=WORK,VOICE:+49 89 5550123\r\n", card);
     }
 }
 
