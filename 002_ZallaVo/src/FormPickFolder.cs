@@ -249,7 +249,7 @@ namespace ZallaVo
         {
             try
             {
-                FormPickNewFolder oPick = new FormPickNewFolder(m_session, tree.SelectedFolderID, null, EItemType.Contact, m_eFlags, false);
+                using FormPickNewFolder oPick = new FormPickNewFolder(m_session, tree.SelectedFolderID, null, EItemType.Contact, m_eFlags, false);
                 if (oPick.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
                 {
                     var folderId = m_session.CreateFolder(oPick.FolderParentID, oPick.FolderName, oPick.FolderType);

@@ -607,7 +607,8 @@ namespace ZallaVo
 						nResult = 0;
 					}
 
-					if (!string.IsNullOrEmpty(oSafeCard.ID2OVERWRITE))
+					// Don't delete the server contact, if the new one is not created
+					if (oContact != null && !string.IsNullOrEmpty(oSafeCard.ID2OVERWRITE))
 					{
 						lstId2Delete.Add(new ItemId(oSafeCard.ID2OVERWRITE));
 					}

@@ -653,6 +653,10 @@ namespace ZallaVo
                 hrResult = HResult.errUnknown;
                 Log.Error(MODULENAME + ".PickFolders", oException);
             }
+            finally
+            {
+                if (oForm != null) { oForm.Dispose(); }
+            }
             return hrResult;
         }
 

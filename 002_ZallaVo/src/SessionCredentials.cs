@@ -194,7 +194,7 @@ namespace ZallaVo
                     aSessionVals[i] = aSessionVals[i].Replace("\\;", ";").Replace("\\\\", "\\");
                 }
 
-                if (aSessionVals.Length < 6)
+                if (aSessionVals.Length < 8)
                 {
                     Log.Error(MODULENAME + ".RegSave", 0, "ivalid data");
                     return false;

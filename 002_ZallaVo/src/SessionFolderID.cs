@@ -55,7 +55,7 @@ namespace ZallaVo
             aSplitted = new string[3];
             aSplitted[0] = iFirstDot == 0 ? null : sFolderID.Substring(0, iFirstDot);
             aSplitted[1] = iSecondDot - iFirstDot - 1 == 0 ? null : sFolderID.Substring(iFirstDot + 1, iSecondDot - iFirstDot - 1);
-            aSplitted[2] = iSecondDot == sFolderID.Length ? null : sFolderID.Substring(iSecondDot + 1);
+            aSplitted[2] = iSecondDot == sFolderID.Length - 1 ? null : sFolderID.Substring(iSecondDot + 1);
 
             if (aSplitted[0] != null)
             {

@@ -377,7 +377,7 @@ namespace ZallaVo
 		//		sEmailAddress		in:		the full email address
 		// 
 		//	Return Value:
-		//		The domain part; it may be empty if the function failed
+		//		The domain part; null if the function failed
 		//
 		//-----------------------------------------------------------------------------
 		internal static string GetEmailDomain(string sEmailAddress)
@@ -390,7 +390,7 @@ namespace ZallaVo
 				return null;
 	
 			int i = sEmailAddress.IndexOf('@');
-			if (i == -1 || (i == sEmailAddress.Length))
+			if (i == -1 || (i == sEmailAddress.Length - 1))
 				return null;
 
 			return sEmailAddress.Substring(i + 1);

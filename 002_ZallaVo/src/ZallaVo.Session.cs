@@ -305,7 +305,7 @@ namespace ZallaVo
 	        {
 	            lst.Add(id);
 
-	            oDeleteContactsResult = oService.DeleteItems(lst, DeleteMode.MoveToDeletedItems, null, null);
+	            oDeleteContactsResult = oService.DeleteItems(lst, mode, null, null);
 	            eResult = oDeleteContactsResult[0].ErrorCode;
 
 	            if (eResult != ServiceError.NoError)

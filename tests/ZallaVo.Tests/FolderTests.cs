@@ -115,10 +115,13 @@ public class FolderDialogTests : MailboxTest
         Session session = LoggedSession();
         bool clickedNew = false;
         string selected = null, id = null, path = null;
+        List<string> contactsChildren = null;
+        var dialogs = new HashSet<Form>();
 
         HResult hr = Dialogs.Drive(() => session.PickFolder(null, EPickFolderFlags.DefaultContactsImport, IntPtr.Zero,
             out id, out path), form =>
         {
+            dialogs.Add(form);
             if (form.Name == "FormPickNewFolder")
             {
                 Dialogs.Select(form, "Contacts");
@@ -134,12 +137,16 @@ public class FolderDialogTests : MailboxTest
             else
             {
                 selected = Dialogs.Tree(form).SelectedNode.FullPath;
+                contactsChildren = Dialogs.Node(form, "Contacts").Nodes.Cast<TreeNode>().Select(n => n.Text).ToList();
                 Dialogs.Click(form, "btnOK");
             }
         });
 
         Assert.Equal(HResult.OK, hr);
         Assert.Equal(@"Personal Folders\Contacts\Imported", selected);
+        Assert.Equal(new[] { "Imported", "Team" }, contactsChildren);  // sorted: a name before all others goes first
+        Assert.Equal(2, dialogs.Count);
+        Assert.All(dialogs, form => Assert.True(form.IsDisposed, form.Name + " is disposed"));
         Assert.Equal(@"Contacts\Imported", path);
         Assert.Equal(0, Count(session, id));  // a folder on the server: an unknown id would give errUnknown
     }
