@@ -101,7 +101,7 @@ namespace ZallaVo
 
 		private Lib Lib { get { return m_session.Lib; } }
 		private Log Log { get { return m_session.Lib.Log; } }
-		private string PersonalRootFolderId { get { return m_oSessionFolders == null || m_oSessionFolders.PesonalRoot == null ? null : m_oSessionFolders.PesonalRoot.Id; } }
+		private string PersonalRootFolderId { get { return m_oSessionFolders == null || m_oSessionFolders.PersonalRoot == null ? null : m_oSessionFolders.PersonalRoot.Id; } }
 		private TreeNode PersonalRootNode { get { return FindRootNode(PersonalRootFolderId, KEY_PERSONAL_FOLDER); } }
 		private string PublicRootFolderId { get { return m_oSessionFolders == null || m_oSessionFolders.PublicRoot == null ? null : m_oSessionFolders.PublicRoot.Id; } }
 		private TreeNode PublicRootNode { get { return FindRootNode(PublicRootFolderId, KEY_PUBLIC_FOLDER); } }
@@ -255,8 +255,8 @@ namespace ZallaVo
 			tree.BeginUpdate();
 			try
 			{
-				if (m_oSessionFolders.PesonalRoot != null)
-					AddNode(tree.Nodes, m_oSessionFolders.PesonalRoot, false, true, true);
+				if (m_oSessionFolders.PersonalRoot != null)
+					AddNode(tree.Nodes, m_oSessionFolders.PersonalRoot, false, true, true);
 			}
 			catch(Exception e)
 			{
@@ -983,7 +983,7 @@ namespace ZallaVo
 				// FindPersonalNode searches only under the personal root, so the root node has to
 				// exist before any lookup below.
 				if (PersonalRootNode == null)
-					AddNode(tree.Nodes, m_oSessionFolders.PesonalRoot, true, false);
+					AddNode(tree.Nodes, m_oSessionFolders.PersonalRoot, true, false);
 				switch (eChange)
 				{
 				case ChangeType.Create:

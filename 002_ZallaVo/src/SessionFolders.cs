@@ -21,14 +21,14 @@ namespace ZallaVo
 
         private Session m_session;
         private string m_sCredentialsHash;
-        private string m_sPesonalSyncState = string.Empty;
-        private SessionFolder m_fldRersonalRoot;
+        private string m_sPersonalSyncState = string.Empty;
+        private SessionFolder m_fldPersonalRoot;
         private Dictionary<string, SessionFolder> m_mapPersonalFolders;
         private SessionFolder m_fldPublicRoot;
 
         private Log Log { get { return m_session.Lib.Log; } }
 
-        public SessionFolder PesonalRoot { get { return m_fldRersonalRoot; } }
+        public SessionFolder PersonalRoot { get { return m_fldPersonalRoot; } }
         public SessionFolder PublicRoot { get { return m_fldPublicRoot; } }
 
         internal SessionFolders(Session session)
@@ -51,8 +51,8 @@ namespace ZallaVo
         public void ResetFolders()
         {
             m_sCredentialsHash = m_session.Credentials.GetHash();
-            m_fldRersonalRoot = null;
-            m_sPesonalSyncState = string.Empty;
+            m_fldPersonalRoot = null;
+            m_sPersonalSyncState = string.Empty;
             m_mapPersonalFolders = null;
             m_fldPublicRoot = null;
         }
@@ -79,7 +79,7 @@ namespace ZallaVo
         {
             HResult hrResult = HResult.errUnknown;
             // A null state counts as empty, which requests the full hierarchy.
-            string sSyncState = m_sPesonalSyncState ?? string.Empty;
+            string sSyncState = m_sPersonalSyncState ?? string.Empty;
             string sNewSyncState = sSyncState;
             Collection<SessionFolderChange> colChanges = null;
 
@@ -100,7 +100,7 @@ namespace ZallaVo
 
             // The root itself never arrives as a change. On the first sync its id is taken from
             // the parent of the first change, which therefore must be a Create with a parent id.
-            if (m_fldRersonalRoot == null)
+            if (m_fldPersonalRoot == null)
             {
                 SessionFolderChange change = colChanges[0];
                 if (change.ChangeType != EwsEAWD.ChangeType.Create || change.FolderProps == null || change.FolderProps.ParentId == null)
@@ -108,15 +108,15 @@ namespace ZallaVo
                     Log.Assert(false, MODULENAME + ".SyncPersonalFolders", "FirstChange");
                     return HResult.errUnknown;
                 }
-                m_fldRersonalRoot = new SessionFolder(change.FolderProps.ParentId, EwsEAWD.WellKnownFolderName.MsgFolderRoot);
+                m_fldPersonalRoot = new SessionFolder(change.FolderProps.ParentId, EwsEAWD.WellKnownFolderName.MsgFolderRoot);
                 // The root's properties never come from the sync, so they are set here once. The
                 // Update case below keeps them from being overwritten.
-                m_fldRersonalRoot.SetFolderClass("IPF.Note");
-                m_fldRersonalRoot.SetEffectiveRights(EwsEAWD.EffectiveRights.CreateHierarchy);
-                m_fldRersonalRoot.SetLoaded(true);
+                m_fldPersonalRoot.SetFolderClass("IPF.Note");
+                m_fldPersonalRoot.SetEffectiveRights(EwsEAWD.EffectiveRights.CreateHierarchy);
+                m_fldPersonalRoot.SetLoaded(true);
 
                 m_mapPersonalFolders = new Dictionary<string, SessionFolder>();
-                m_mapPersonalFolders[m_fldRersonalRoot.Id] = m_fldRersonalRoot;
+                m_mapPersonalFolders[m_fldPersonalRoot.Id] = m_fldPersonalRoot;
             }
 
             SessionFolder item;
@@ -151,7 +151,7 @@ namespace ZallaVo
                     case EwsEAWD.ChangeType.Delete:
                         // The root is never deleted, and a Delete for an unknown folder is
                         // skipped.
-                        if (item == null || parentCur == null || object.ReferenceEquals(m_fldRersonalRoot, item))
+                        if (item == null || parentCur == null || object.ReferenceEquals(m_fldPersonalRoot, item))
                         {
                             Log.Assert(false, MODULENAME + ".SyncPersonalFolders", "Delete0");
                             continue;
@@ -192,7 +192,7 @@ namespace ZallaVo
                             Log.Assert(false, MODULENAME + ".SyncPersonalFolders", "Update0");
                             continue;
                         }
-                        if (object.ReferenceEquals(item, m_fldRersonalRoot))
+                        if (object.ReferenceEquals(item, m_fldPersonalRoot))
                         {
                             Log.Warning(MODULENAME + ".SyncPersonalFolders", "Ingnoring IPMRoot folder change");
                             continue;
@@ -229,7 +229,7 @@ namespace ZallaVo
             }
             // The state is saved only after the whole list is processed. Changes skipped above are
             // not requested again.
-            m_sPesonalSyncState = sNewSyncState;
+            m_sPersonalSyncState = sNewSyncState;
 
             return HResult.OK;
         }
@@ -377,9 +377,9 @@ namespace ZallaVo
         {
             string sResult = string.Empty;
 
-            if (m_fldRersonalRoot != null)
+            if (m_fldPersonalRoot != null)
             {
-                sResult = sResult + (sResult.Length > 0 ? "\n" : "") + m_fldRersonalRoot.ToDebugString(true, null);
+                sResult = sResult + (sResult.Length > 0 ? "\n" : "") + m_fldPersonalRoot.ToDebugString(true, null);
             }
             if (m_fldPublicRoot != null)
             {
