@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using JaldaRel.IO;
 
-using EwsEAEM = Microsoft.Exchange.WebServices;
-using EwsEAWD = Microsoft.Exchange.WebServices.Data;
+using Exchange = Microsoft.Exchange.WebServices.Data;
 
 namespace ZallaVo
 {
@@ -264,7 +263,7 @@ namespace ZallaVo
                         // Refreshes first so that the new folder exists in the tree before it is
                         // selected.
                         RefreshPersonalFolders();
-                        tree.SelectedFolderID = new SessionFolderID(folderId.UniqueId, null, bFolderIsPublic ? EwsEAWD.WellKnownFolderName.PublicFoldersRoot : EwsEAWD.WellKnownFolderName.MsgFolderRoot);
+                        tree.SelectedFolderID = new SessionFolderID(folderId.UniqueId, null, bFolderIsPublic ? Exchange.WellKnownFolderName.PublicFoldersRoot : Exchange.WellKnownFolderName.MsgFolderRoot);
                     }
                 }
             }

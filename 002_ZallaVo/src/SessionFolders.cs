@@ -4,8 +4,7 @@ using System.Collections.ObjectModel;
 using System.Net;
 using JaldaRel.IO;
 
-using EwsEAS = Microsoft.Exchange.WebServices;
-using EwsEAWD = Microsoft.Exchange.WebServices.Data;
+using Exchange = Microsoft.Exchange.WebServices.Data;
 
 namespace ZallaVo
 {
@@ -103,16 +102,16 @@ namespace ZallaVo
             if (m_fldPersonalRoot == null)
             {
                 SessionFolderChange change = colChanges[0];
-                if (change.ChangeType != EwsEAWD.ChangeType.Create || change.FolderProps == null || change.FolderProps.ParentId == null)
+                if (change.ChangeType != Exchange.ChangeType.Create || change.FolderProps == null || change.FolderProps.ParentId == null)
                 {
                     Log.Assert(false, MODULENAME + ".SyncPersonalFolders", "FirstChange");
                     return HResult.errUnknown;
                 }
-                m_fldPersonalRoot = new SessionFolder(change.FolderProps.ParentId, EwsEAWD.WellKnownFolderName.MsgFolderRoot);
+                m_fldPersonalRoot = new SessionFolder(change.FolderProps.ParentId, Exchange.WellKnownFolderName.MsgFolderRoot);
                 // The root's properties never come from the sync, so they are set here once. The
                 // Update case below keeps them from being overwritten.
                 m_fldPersonalRoot.SetFolderClass("IPF.Note");
-                m_fldPersonalRoot.SetEffectiveRights(EwsEAWD.EffectiveRights.CreateHierarchy);
+                m_fldPersonalRoot.SetEffectiveRights(Exchange.EffectiveRights.CreateHierarchy);
                 m_fldPersonalRoot.SetLoaded(true);
 
                 m_mapPersonalFolders = new Dictionary<string, SessionFolder>();
@@ -127,7 +126,7 @@ namespace ZallaVo
             foreach (SessionFolderChange change in colChanges)
             {
                 item = parentNew = parentCur = null;
-                if (change.ChangeType == EwsEAWD.ChangeType.ReadFlagChange)
+                if (change.ChangeType == Exchange.ChangeType.ReadFlagChange)
                 {
                     //message read flag change - skip it.
                     Log.Info(MODULENAME + ".SyncPersonalFolders", "Skipping ReadFlagChange");
@@ -148,7 +147,7 @@ namespace ZallaVo
 
                 switch (change.ChangeType)
                 {
-                    case EwsEAWD.ChangeType.Delete:
+                    case Exchange.ChangeType.Delete:
                         // The root is never deleted, and a Delete for an unknown folder is
                         // skipped.
                         if (item == null || parentCur == null || object.ReferenceEquals(m_fldPersonalRoot, item))
@@ -158,10 +157,10 @@ namespace ZallaVo
                         }
                         m_mapPersonalFolders.Remove(change.FolderId);
                         parentCur.RemoveChildFolder(change.FolderId);
-                        if (OnPersonalFolderChange != null) OnPersonalFolderChange(change.FolderId, EwsEAWD.ChangeType.Delete);
+                        if (OnPersonalFolderChange != null) OnPersonalFolderChange(change.FolderId, Exchange.ChangeType.Delete);
                         break;
 
-                    case EwsEAWD.ChangeType.Create:
+                    case Exchange.ChangeType.Create:
                         // A second Create for a known id is skipped and does not replace the
                         // existing node.
                         if (item != null || parentNew == null)
@@ -181,12 +180,12 @@ namespace ZallaVo
                         parentNew.AddChildFolder(item, true);
 
                         m_mapPersonalFolders[item.Id] = item;
-                        if (OnPersonalFolderChange != null) OnPersonalFolderChange(item.Id, EwsEAWD.ChangeType.Create);
+                        if (OnPersonalFolderChange != null) OnPersonalFolderChange(item.Id, Exchange.ChangeType.Create);
                         break;
 
                     // Update covers both property changes and moves. A move shows only as a
                     // different parent id, and listeners get Update in both cases.
-                    case EwsEAWD.ChangeType.Update:
+                    case Exchange.ChangeType.Update:
                         if (item == null || parentCur == null || parentNew == null)
                         {
                             Log.Assert(false, MODULENAME + ".SyncPersonalFolders", "Update0");
@@ -210,14 +209,14 @@ namespace ZallaVo
                         // move?
                         if (parentCur.Id == parentNew.Id)
                         {
-                            if (OnPersonalFolderChange != null) OnPersonalFolderChange(item.Id, EwsEAWD.ChangeType.Update);
+                            if (OnPersonalFolderChange != null) OnPersonalFolderChange(item.Id, Exchange.ChangeType.Update);
                         }
                         else
                         {
                             // delete from current leaf and add to new
                             parentCur.RemoveChildFolder(item.Id);
                             parentNew.AddChildFolder(item, true);
-                            if (OnPersonalFolderChange != null) OnPersonalFolderChange(item.Id, EwsEAWD.ChangeType.Update);
+                            if (OnPersonalFolderChange != null) OnPersonalFolderChange(item.Id, Exchange.ChangeType.Update);
                         }
                         break;
 
@@ -311,9 +310,9 @@ namespace ZallaVo
             Log.TimingStart();
             try
             {
-                EwsEAWD.ExchangeService service = m_session.GetService();
+                Exchange.ExchangeService service = m_session.GetService();
 
-                EwsEAWD.ChangeCollection<EwsEAWD.FolderChange> changes = null;
+                Exchange.ChangeCollection<Exchange.FolderChange> changes = null;
                 // changes starts null so that the first request is always sent.
                 while (changes == null || changes.MoreChangesAvailable)
                 {
@@ -321,8 +320,8 @@ namespace ZallaVo
                     String sNewSyncState = null;
 
                     // Synchronize the changes.
-                    changes = service.SyncFolderHierarchy(new EwsEAWD.FolderId(EwsEAWD.WellKnownFolderName.MsgFolderRoot),
-                                                          new EwsEAWD.PropertySet(EwsEAWD.BasePropertySet.FirstClassProperties, Tools.prAttrHidden),
+                    changes = service.SyncFolderHierarchy(new Exchange.FolderId(Exchange.WellKnownFolderName.MsgFolderRoot),
+                                                          new Exchange.PropertySet(Exchange.BasePropertySet.FirstClassProperties, Tools.prAttrHidden),
                                                           string.IsNullOrWhiteSpace(sSyncFolderState) ? null : sSyncFolderState);
 
                     // Save the SyncState of this batch. It will be needed for the next call.
@@ -330,7 +329,7 @@ namespace ZallaVo
 
                     colChanges = new Collection<SessionFolderChange>();
                     // Process the changes.
-                    foreach (EwsEAWD.FolderChange change in changes)
+                    foreach (Exchange.FolderChange change in changes)
                     {
                         colChanges.Add(SessionFolderChange.CreateFrom(change));
                     }
@@ -356,7 +355,7 @@ namespace ZallaVo
             }
             catch (Exception ex)
             {
-                var srex = ex as EwsEAWD.ServiceRequestException;
+                var srex = ex as Exchange.ServiceRequestException;
                 System.Net.HttpStatusCode? eResponseCode = (srex != null) ? Tools.ServiceRequestException_ResponseCode(srex) : null;
                 // A 401 comes back as errUnauthorized without logging. Every other failure is
                 // logged and returned as errUnknown.
@@ -395,13 +394,13 @@ namespace ZallaVo
         {
             public string Id;
             public string ParentId;
-            public EwsEAWD.WellKnownFolderName? WellKnownFolderName;
-            public EwsEAWD.EffectiveRights EffectiveRights;
+            public Exchange.WellKnownFolderName? WellKnownFolderName;
+            public Exchange.EffectiveRights EffectiveRights;
             public bool IsHidden;
             public string FolderClass;
             public string DisplayName;
 
-            public static SessionFolderProps CreateFrom(EwsEAWD.Folder f)
+            public static SessionFolderProps CreateFrom(Exchange.Folder f)
             {
                 SessionFolderProps result = new SessionFolderProps();
                 result.Id = f.Id.UniqueId;
@@ -417,7 +416,7 @@ namespace ZallaVo
 
         private class SessionFolderChange
         {
-            public EwsEAWD.ChangeType ChangeType;
+            public Exchange.ChangeType ChangeType;
             public string FolderId;
             public SessionFolderProps FolderProps;
 
@@ -425,7 +424,7 @@ namespace ZallaVo
             /// FolderProps is null when the change has no folder object. Create and Update need it,
             /// Delete does not.
             /// </summary>
-            public static SessionFolderChange CreateFrom(EwsEAWD.FolderChange fc)
+            public static SessionFolderChange CreateFrom(Exchange.FolderChange fc)
             {
                 SessionFolderChange result = new SessionFolderChange();
                 result.ChangeType = fc.ChangeType;
