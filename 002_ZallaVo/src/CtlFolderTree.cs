@@ -283,14 +283,14 @@ namespace ZallaVo
 			for (int i = (lstSelIDs == null ? 0 : lstSelIDs.Count)-1; i >= 0; i--)
 			{
 				SessionFolderID selFolder = lstSelIDs[i];
-				bool bSelIsPersonal = selFolder.IsPublic.HasValue && selFolder.IsPublic.Value;
+				bool bSelIsPublic = selFolder.IsPublic.HasValue && selFolder.IsPublic.Value;
 				TreeNode nodeSel = null;
 
 				if (!selFolder.IsPublic.HasValue)
 					Log.Error("CtlFolderTree.SetTreeSel", 0, "Skiping selected folder with unresolved parent known name");
 				else if (String.IsNullOrEmpty(selFolder.id))
 					Log.Error("CtlFolderTree.SetTreeSel", 0, "Skiping selected folder with unresolved id");
-				else if (bSelIsPersonal)
+				else if (bSelIsPublic)
 					Log.Error("CtlFolderTree.SetTreeSel", 0, "Skiping selected public folder");
 				else
 					nodeSel = FindPersonalNode(selFolder.id);
@@ -453,7 +453,6 @@ namespace ZallaVo
 			if (m_bBlockCheckEvents)
 				return;
 			CheckState eCheck = e.Node.Checked ? CheckState.Checked : CheckState.Unchecked;
-			bool bCheck = e.Node.Checked;
 			CheckState? eSubCheck = NodesCheckState(e.Node.Nodes);
 
 			Log.InfoFormat3("AfterCheck", "Node\n\t{0}\n\tCheckState = {1}\n\tSubCheckState = {2}",
@@ -668,7 +667,7 @@ namespace ZallaVo
 				return false;
 			if ((m_eFlags & EPickFolderFlags.RestrictAll) == EPickFolderFlags.RestrictAll)
 				return true;
-			if (((int)FolderItemType2RestrictFlags(folder) & ((int)m_eFlags & 0xFF00)) != 0)
+			if (((int)FolderItemType2RestrictFlags(folder) & ((int)m_eFlags & (int)EPickFolderFlags.RestrictAll)) != 0)
 				return true;
 			for (int i = 0; i < folder.ChildFoldersCount; i++)
 				if (IsFolderVisible(folder.ChildFolder(i)))
@@ -684,7 +683,7 @@ namespace ZallaVo
 		{
 			if ((m_eFlags & EPickFolderFlags.AllowAll) == EPickFolderFlags.AllowAll)
 				return true;
-			return ((int)FolderItemType2AllowFlags(folder) & ((int)m_eFlags & 0xFF)) != 0;
+			return ((int)FolderItemType2AllowFlags(folder) & ((int)m_eFlags & (int)EPickFolderFlags.AllowAll)) != 0;
 		}
 
 		private string FolderImageKey(SessionFolder folder)
