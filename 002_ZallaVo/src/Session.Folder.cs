@@ -369,7 +369,7 @@ namespace ZallaVo
 			CardConverter4Team.CardConverter	oConverter_			= null
 		)
 		{
-			int cISkip = (p.arItemID2Export == null ? 0 : p.arItemID2Export.Length);
+			int cItemIDs2Export = (p.arItemID2Export == null ? 0 : p.arItemID2Export.Length);
 
 			// Init
 			var oConverter				= (CardConverter4Team.CardConverter)null;
@@ -393,9 +393,9 @@ namespace ZallaVo
 
 			p.mapResultCards = null;
 
-			int cTotalEachContactRequest = 0; // counts LoadContactsProps requests
+			int cLoadRequests = 0; // counts LoadContactsProps requests
 			int cContactsToDiscover = 0; // counts found contacts on server
-		    int cSizeLoadContactCollection_NumberOfRequests = 0; // contacts per LoadContactsProps request
+		    int cContactsPerLoadRequest = 0; // contacts per LoadContactsProps request
 		    bool bStopped = false; // so that inner action can be stopped without stopping the outer loop
 
 			// run
@@ -409,7 +409,7 @@ namespace ZallaVo
 						throw new Exception("Invalid argument (sFolderID)!");
 					}
 
-				    if (cISkip != 0)
+				    if (cItemIDs2Export != 0)
 					{
 						throw new Exception("Export contacts from folder by IDs is not implemented!");
 					}
@@ -500,7 +500,7 @@ namespace ZallaVo
 				}
 
 		        int upperLimitMaxLoads = MAX_CONTACTS_PER_LOADPROPS_REQUEST(cContactsToDiscover);
-		        cSizeLoadContactCollection_NumberOfRequests = upperLimitMaxLoads <=0
+		        cContactsPerLoadRequest = upperLimitMaxLoads <=0
 		            ? cContactsToDiscover
                     : cContactsToDiscover > upperLimitMaxLoads 
 		                ? upperLimitMaxLoads
@@ -508,37 +508,37 @@ namespace ZallaVo
 
 		        if (p.cMaxContacts > 0) // count more for dups
 		        {
-		            cSizeLoadContactCollection_NumberOfRequests = p.cMaxContacts*2;
+		            cContactsPerLoadRequest = p.cMaxContacts*2;
 
-		            if (upperLimitMaxLoads > 0 && cSizeLoadContactCollection_NumberOfRequests > upperLimitMaxLoads)
-		                cSizeLoadContactCollection_NumberOfRequests = upperLimitMaxLoads;
+		            if (upperLimitMaxLoads > 0 && cContactsPerLoadRequest > upperLimitMaxLoads)
+		                cContactsPerLoadRequest = upperLimitMaxLoads;
 
-		            if (cSizeLoadContactCollection_NumberOfRequests > cContactsToDiscover)
-		                cSizeLoadContactCollection_NumberOfRequests = cContactsToDiscover;
+		            if (cContactsPerLoadRequest > cContactsToDiscover)
+		                cContactsPerLoadRequest = cContactsToDiscover;
 		        }
 
-                var cLoadLoopsICloud = cContactsToDiscover == 0
+                var cLoadLoops = cContactsToDiscover == 0
                     ? 0
-                    : ((cContactsToDiscover + cSizeLoadContactCollection_NumberOfRequests - 1) / cSizeLoadContactCollection_NumberOfRequests);
+                    : ((cContactsToDiscover + cContactsPerLoadRequest - 1) / cContactsPerLoadRequest);
 
 				this.Log.TimingStart();
 
-				for (int iLoadContactLoop = 0; iLoadContactLoop < cLoadLoopsICloud && !bStopped; iLoadContactLoop++)
+				for (int iLoadContactLoop = 0; iLoadContactLoop < cLoadLoops && !bStopped; iLoadContactLoop++)
 				{
 					// create load contact piece part
 					Collection<Contact> colLoadContactPartition = null;
 
 					int cLoadRequestCounts = 0; // counts requested
 					int cLoadItemResultCount = 0;
-					if (cLoadLoopsICloud == 1)
+					if (cLoadLoops == 1)
 					{
 						// Only one packet: take the whole collection
 						colLoadContactPartition = colContacts;
 					}
 					else
 					{
-						int cLoadsContactsPositionMarker = iLoadContactLoop*cSizeLoadContactCollection_NumberOfRequests;
-						int cLoadsContactsPositionMarkerCeiling = cLoadsContactsPositionMarker + cSizeLoadContactCollection_NumberOfRequests <= cContactsToDiscover ? cLoadsContactsPositionMarker + cSizeLoadContactCollection_NumberOfRequests : cContactsToDiscover;
+						int cLoadsContactsPositionMarker = iLoadContactLoop*cContactsPerLoadRequest;
+						int cLoadsContactsPositionMarkerCeiling = cLoadsContactsPositionMarker + cContactsPerLoadRequest <= cContactsToDiscover ? cLoadsContactsPositionMarker + cContactsPerLoadRequest : cContactsToDiscover;
 
 						colLoadContactPartition = new Collection<Contact>();
 
@@ -564,7 +564,7 @@ namespace ZallaVo
 						}
 					}
 
-					cTotalEachContactRequest = cTotalEachContactRequest+1;
+					cLoadRequests = cLoadRequests+1;
 
 					cLoadItemResultCount = colLoadContactPartition == null ? 0 : colLoadContactPartition.Count;
 
@@ -631,7 +631,7 @@ namespace ZallaVo
 				}
 
 				// Log performance
-				this.Log.TimingEnd1(MODULENAME + ".ExportFolder", "LoadProps & Export Contacts - " + cTotalEachContactRequest + " requests");
+				this.Log.TimingEnd1(MODULENAME + ".ExportFolder", "LoadProps & Export Contacts - " + cLoadRequests + " requests");
 
 				p.mapResultCards			= mapRequestedCards;
 				Log.InfoFormat(MODULENAME + ".ExportFolder", "Exported {0} contacts", mapRequestedCards.Count);

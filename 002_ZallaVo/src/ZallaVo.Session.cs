@@ -28,9 +28,8 @@ namespace ZallaVo
 
 		private const int CANCEL_TRANSFER_TIMEOUT			= 20000; // msec
 
-	    private int MAX_CONTACTS_PER_LOADPROPS_REQUEST(int cMaxContacts)
+	    private int MAX_CONTACTS_PER_LOADPROPS_REQUEST(int nTotalContactsToProcess)
 	    {
-	        var nTotalContactsToProcess = cMaxContacts;
 	        int nMaxRequestsAandB = _MAX_CONTACTS_PER_LOADPROPS_REQUEST_A * _MAX_REQUESTS_A; // 2500
 
 	        bool bProcessAll = (nTotalContactsToProcess >= nMaxRequestsAandB
