@@ -136,7 +136,7 @@ namespace ZallaVo
 			}
 			catch
 			{
-				return (Nullable<DateTime>) null;
+				return null;
 			}
 		}
 		public static Microsoft.Exchange.WebServices.Data.FileAsMapping SafeContact_FileAsMapping(Microsoft.Exchange.WebServices.Data.Contact contact)
@@ -158,7 +158,7 @@ namespace ZallaVo
 			}
 			catch
 			{
-				return (Nullable<Microsoft.Exchange.WebServices.Data.PhysicalAddressIndex>) null;
+				return null;
 			}
 		}
 		public static Nullable<DateTime> SafeContact_WeddingAnniversary(Microsoft.Exchange.WebServices.Data.Contact contact)
@@ -169,7 +169,7 @@ namespace ZallaVo
 			}
 			catch
 			{
-				return (Nullable<DateTime>) null;
+				return null;
 			}
 		}
 

@@ -181,12 +181,10 @@ namespace ZallaVo
 
 	        // Loads properties
 	        Log.TimingStart();
-	        IEnumerable<Item>               c = colContacts2Load;
 	        ServiceResponseCollection<ServiceResponse>  oLoadPropsResult 
-	                                        = oService.LoadPropertiesForItems(c        // work from "IEnumerable<Item>"
-	                                                                        , oPropertySet);
+	                                        = oService.LoadPropertiesForItems(colContacts2Load, oPropertySet);
 
-	        Log.TimingEnd1(MODULENAME + ".LoadContactsProps", string.Format("LoadPropertiesForItems"));
+	        Log.TimingEnd1(MODULENAME + ".LoadContactsProps", "LoadPropertiesForItems");
 
 	        // handle progress
 	        if (oProgress != null)
