@@ -816,38 +816,38 @@ namespace ZallaVo
 		//-----------------------------------------------------------------------------
 		public static byte[] ConcatCards(JaldaRel.IO.Log log, System.Collections.Generic.ICollection<byte[]> colCards)
 		{
-			int colCards_count = (colCards == null ? 0 : colCards.Count);
-			if (colCards_count == 0)
+			int cCards = (colCards == null ? 0 : colCards.Count);
+			if (cCards == 0)
 				return null;
 
-			byte[]	ls_Concat					= null;
-			int		ls_Concat_len				= 0;
-			List<int>	lst_nEffectiveCardLength	= null;
+			byte[]	arConcat					= null;
+			int		nConcatLength				= 0;
+			List<int>	lstEffectiveCardLength	= null;
 			int		iNonEmptyCards				= 0;
 			int		i							= 0;
 
 			//	First allocate the result and compute its exact length.
 
 			 // Initialize the list.
-			lst_nEffectiveCardLength = new List<int>(colCards_count);
+			lstEffectiveCardLength = new List<int>(cCards);
 
 			 // Loop through contacts, allocate the result, and compute its exact length.
 			foreach (byte[] s in colCards)
 			{
-				int nCardLengthi = (s == null ? 0 : s.GetLength(0));
+				int nCardLength = (s == null ? 0 : s.GetLength(0));
 
 				// Don't copy trailing empty lines or the like.
-				for (; nCardLengthi > 0; nCardLengthi--)
+				for (; nCardLength > 0; nCardLength--)
 				{
-					byte b = s[nCardLengthi - 1];
+					byte b = s[nCardLength - 1];
 					if (b != 32 && b != 9 && b != 13 && b != 10)
 						break;
 				}
 
-				lst_nEffectiveCardLength.Add(nCardLengthi);
-				ls_Concat_len += nCardLengthi;
+				lstEffectiveCardLength.Add(nCardLength);
+				nConcatLength += nCardLength;
 
-				if (nCardLengthi > 0)
+				if (nCardLength > 0)
 					iNonEmptyCards++;
 			}
 
@@ -856,40 +856,40 @@ namespace ZallaVo
 				return null;
 
 			// Or this:
-			ls_Concat_len += ((iNonEmptyCards - 1) * 2);
+			nConcatLength += ((iNonEmptyCards - 1) * 2);
 
 			// Allocate the string.
-			ls_Concat = new byte[ls_Concat_len];
+			arConcat = new byte[nConcatLength];
 
 			//	Now copy all contacts to the result string.
-			ls_Concat_len = 0;
+			nConcatLength = 0;
 
 			 // Concatenating two contact cards requires a line feed as separator.
 
 			 // Loop through contacts and append them to the string.
-			foreach (byte[] li_Concat in colCards)
+			foreach (byte[] arCard in colCards)
 			{
-				int nCardLengthi = lst_nEffectiveCardLength[i++];
+				int nCardLength = lstEffectiveCardLength[i++];
 
 				// Do not copy empty cards.
-				if (nCardLengthi > 0)
+				if (nCardLength > 0)
 				{
 					// First:	do we need a line feed? We need one if target buffer is not empty.
-					if (ls_Concat_len > 0)
+					if (nConcatLength > 0)
 					{
-						ls_Concat[ls_Concat_len++] = 0x0D;
-						ls_Concat[ls_Concat_len++] = 0x0A;
+						arConcat[nConcatLength++] = 0x0D;
+						arConcat[nConcatLength++] = 0x0A;
 					}
 
-					// Copy source buffer <li_Concat> to the end of target buffer.
-					System.Array.Copy(li_Concat, 0, ls_Concat, ls_Concat_len, nCardLengthi);
-					ls_Concat_len += nCardLengthi;
+					// Copy source buffer <arCard> to the end of target buffer.
+					System.Array.Copy(arCard, 0, arConcat, nConcatLength, nCardLength);
+					nConcatLength += nCardLength;
 				}
 			}
 
-			log.Assert(ls_Concat_len == ls_Concat.Length, "Tools.ConcatCards", "1465");
+			log.Assert(nConcatLength == arConcat.Length, "Tools.ConcatCards", "1465");
 
-			return ls_Concat;
+			return arConcat;
 		}
 
 		//-----------------------------------------------------------------------------
