@@ -71,11 +71,11 @@ namespace ZallaVo
             // A null list counts as empty. Ids that fail to parse are logged and dropped.
             for (int iIDIdx = 0; iIDIdx < (null == lstSelFolderIDs ? 0 : lstSelFolderIDs.Count); iIDIdx++)
             {
-                string sID_S = lstSelFolderIDs[iIDIdx];
-                SessionFolderID id = SessionFolderID.FromString(sID_S);
+                string sID = lstSelFolderIDs[iIDIdx];
+                SessionFolderID id = SessionFolderID.FromString(sID);
                 if (null == id)
                 {
-                    Log.ErrorFormat(MODULENAME + ".FormPickFolder", 0, "Invalid folderID({0})", sID_S ?? string.Empty);
+                    Log.ErrorFormat(MODULENAME + ".FormPickFolder", 0, "Invalid folderID({0})", sID ?? string.Empty);
                 }
                 else
                 {

@@ -132,10 +132,10 @@ namespace ZallaVo
             {
                 for (Int32 i = m_lstSessions.Count - 1; i >= 0; i--)
                 {
-                    Session sss = m_lstSessions[i];
+                    Session oSession = m_lstSessions[i];
                     m_lstSessions.RemoveAt(i);
-                    if (sss != null)
-                        sss.Done();
+                    if (oSession != null)
+                        oSession.Done();
                 }
                 m_lstSessions = null;
             }
@@ -147,12 +147,12 @@ namespace ZallaVo
         /// <returns>Session nebo null.</returns>
         public Session CreateSession()
         {
-            Session sss = null;
+            Session oSession = null;
             try
             {
-                sss = new Session(this);
-                m_lstSessions.Add(sss);
-                return sss;
+                oSession = new Session(this);
+                m_lstSessions.Add(oSession);
+                return oSession;
             }
             catch (Exception ex)
             {

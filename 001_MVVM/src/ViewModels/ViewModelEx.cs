@@ -135,18 +135,18 @@ public abstract class ViewModelEx : ViewModel, IDisposable
    /// <param name="e"></param>
    void OnTimer(object sender, EventArgs e)
    {
-      DispatcherTimer       ps = sender as DispatcherTimer;
+      DispatcherTimer timer = sender as DispatcherTimer;
       ETimerType     eType;
       string         sName;
 
-      if( ps == null )
+      if( timer == null )
          return;
 
       // Stopping first makes each start fire once. The handler may start it again.
-      if( ps.IsEnabled )
-         ps.Stop();
+      if( timer.IsEnabled )
+         timer.Stop();
 
-      if( !ParseTimerKey((string)ps.Tag, out eType, out sName) )
+      if( !ParseTimerKey((string)timer.Tag, out eType, out sName) )
          return;
 
       switch( eType )
@@ -172,10 +172,10 @@ public abstract class ViewModelEx : ViewModel, IDisposable
    {
       if( m_mapTimers != null )
       {
-         foreach( var prs in m_mapTimers )
+         foreach( var pair in m_mapTimers )
          {
-            if( prs.Value.IsEnabled )
-               prs.Value.Stop();
+            if( pair.Value.IsEnabled )
+               pair.Value.Stop();
          }
       }
    }
