@@ -80,11 +80,11 @@ namespace ZallaVo
         {
             get
             {
-                int iiSubIndex = -1;
+                int iSubIndex = -1;
 
-                List<SafeCardContact> lstCtc = Index2List(index, out iiSubIndex);
+                List<SafeCardContact> lstCards = Index2List(index, out iSubIndex);
 
-                return lstCtc[iiSubIndex];
+                return lstCards[iSubIndex];
             }
         }
 
@@ -94,49 +94,49 @@ namespace ZallaVo
         /// <param name="index">Index to remove</param>
         public void RemoveAt(int index)
         {
-            int iiSubIndex = -1;
+            int iSubIndex = -1;
 
-            List<SafeCardContact> lstCtc = Index2List(index, out iiSubIndex);
+            List<SafeCardContact> lstCards = Index2List(index, out iSubIndex);
 
-            lstCtc.RemoveAt(iiSubIndex);
+            lstCards.RemoveAt(iSubIndex);
         }
 
         private List<SafeCardContact> Index2List(int index,out int subIndex)
         {
             //local counts
-            int iiCount1 = m_lstCards1NooPhotoToCreate.Count;
-            int iiCount2 = m_lstCards2NooPhotoToOvrwrt.Count + iiCount1;
-            int iiCount3 = m_lstCards3HasPhotoToCreate.Count + iiCount2;
-            int iiCount4 = m_lstCards4HasPhotoToOvrwrt.Count + iiCount3;
+            int iEnd1 = m_lstCards1NooPhotoToCreate.Count;
+            int iEnd2 = m_lstCards2NooPhotoToOvrwrt.Count + iEnd1;
+            int iEnd3 = m_lstCards3HasPhotoToCreate.Count + iEnd2;
+            int iEnd4 = m_lstCards4HasPhotoToOvrwrt.Count + iEnd3;
 
             //check validity
-            if (index < 0 || index >= iiCount4)
+            if (index < 0 || index >= iEnd4)
             {
                 throw new ArgumentOutOfRangeException();
             }
 
             // Now find the sub index:
             // Index1 is created because photo=0 and _ID2 is empty
-            if (index < iiCount1)
+            if (index < iEnd1)
             {
                 subIndex = index;
                 return m_lstCards1NooPhotoToCreate;
             }
             // Index2 overwrite because photo=0 and _ID2 is not empty
-            if (index < iiCount2)
+            if (index < iEnd2)
             {
-                subIndex = index - iiCount1;
+                subIndex = index - iEnd1;
                 return m_lstCards2NooPhotoToOvrwrt;
             }
             // Index3 is created because photo<>0 and _ID2 is empty
-            if (index < iiCount3)
+            if (index < iEnd3)
             {
-                subIndex = index - iiCount2;
+                subIndex = index - iEnd2;
                 return m_lstCards3HasPhotoToCreate;
             }
 
             // Index4 overwrite because photo<>0 and _ID2 is not empty
-            subIndex = index - iiCount3;
+            subIndex = index - iEnd3;
             return m_lstCards4HasPhotoToOvrwrt;
         }
 
