@@ -499,7 +499,7 @@ namespace ZallaVo
 					}
 				}
 
-		        int upperLimitMaxLoads = MAX_CONTACTS_PER_LOADPROPS_REQUEST(cContactsToDiscover);
+		        int upperLimitMaxLoads = MaxContactsPerLoadPropsRequest(cContactsToDiscover);
 		        cContactsPerLoadRequest = upperLimitMaxLoads <=0
 		            ? cContactsToDiscover
                     : cContactsToDiscover > upperLimitMaxLoads 

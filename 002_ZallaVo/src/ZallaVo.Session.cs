@@ -28,7 +28,7 @@ namespace ZallaVo
 
 		private const int CANCEL_TRANSFER_TIMEOUT			= 20000; // msec
 
-	    private int MAX_CONTACTS_PER_LOADPROPS_REQUEST(int nTotalContactsToProcess)
+	    private int MaxContactsPerLoadPropsRequest(int nTotalContactsToProcess)
 	    {
 	        int nMaxRequestsAandB = _MAX_CONTACTS_PER_LOADPROPS_REQUEST_A * _MAX_REQUESTS_A; // 2500
 
