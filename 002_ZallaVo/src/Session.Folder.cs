@@ -828,7 +828,7 @@ namespace ZallaVo
 				oCardContact.CompanyName	= oContact.CompanyName;
 				oCardContact.Department		= oContact.Department;
 				oCardContact.JobTitle		= oContact.JobTitle;
-				oCardContact.Body			= (string)oContact.TextBody;
+				oCardContact.Body			= oContact.TextBody;
 				oCardContact.Profession		= oContact.Profession;
 				if (dtBirthday != null)
 				{
